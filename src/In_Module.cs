@@ -94,4 +94,10 @@ namespace iPodNet.Winamp {
 		public IntPtr SetInfo;							// module info/credits
 		public IntPtr outMod;							// output plugin associated with this plugin
 	} // In_Module
+
+	/// <summary>
+	/// Export that returns a pointer to the plugin's native module struct.
+	/// </summary>
+	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+	delegate IntPtr GetInModulePtr();
 } // iPodNet.Winamp

@@ -145,7 +145,7 @@ namespace iPodNet {
                 // listing instead of throwing.
                 try {
                     // The licence must be set before the player is looked up.
-                    SharePodLib.SharePodLib.SetLicence(
+                    global::SharePodLib.SharePodLib.SetLicence(
                         GetIniFileString(iniFile, "Settings", "LicenseName", "dummy"),
                         GetIniFileString(iniFile, "Settings", "LicenseKey", "dummy"));
                     iPod = IPod.GetConnectedIPod();
@@ -262,7 +262,7 @@ namespace iPodNet {
             catch (Exception) { return false; }
             // Matching is by formatted name, so the first track whose tags produce the same string
             // is the one removed.
-            foreach (SharePodLib.Parsers.iTunesDB.Track t in iPod.Tracks) {
+            foreach (global::SharePodLib.Parsers.iTunesDB.Track t in iPod.Tracks) {
                 // The last part after a dot is used as the extension; a path with no dot gives the
                 // whole path.
                 string[] typeSplit = t.FilePath.Split('.');
@@ -299,7 +299,7 @@ namespace iPodNet {
             // Catching here covers a null or empty name.
             try { remoteName = remoteName.Substring(1); }
             catch (Exception) { return CopyOpResult.FS_FILE_EXISTS; }
-            foreach (SharePodLib.Parsers.iTunesDB.Track t in iPod.Tracks) {
+            foreach (global::SharePodLib.Parsers.iTunesDB.Track t in iPod.Tracks) {
                 string[] typeSplit = t.FilePath.Split('.');
                 string mp3Id3 = string.Format(id3FmtString, "dummy", t.Artist, t.Title,
                     t.Album, t.Year, t.Comment, t.Genre, t.TrackNumber,
@@ -436,7 +436,7 @@ namespace iPodNet {
 
             try { remoteName= remoteName.Substring(1); }
             catch (Exception) { return ExecOpResult.FS_EXEC_ERROR; }
-            foreach (SharePodLib.Parsers.iTunesDB.Track t in iPod.Tracks) {
+            foreach (global::SharePodLib.Parsers.iTunesDB.Track t in iPod.Tracks) {
                 string[] typeSplit = t.FilePath.Split('.');
                 string mp3Id3 = string.Format(id3FmtString, "dummy", t.Artist,
                     t.Title, t.Album, t.Year, t.Comment, t.Genre, t.TrackNumber,
