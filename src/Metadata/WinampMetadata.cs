@@ -338,6 +338,8 @@ namespace iPodNet.Winamp.Metadata
             value = null;
             if ((curPlugin == null) || (curFile == null) || (!curFile.Exists))
                 throw new InvalidOperationException();
+            if (curPlugin.IsTagUnicode)
+                return getExtendedFileInfoW(dataType, out value);
             return getExtendedFileInfo(dataType, out value);
         }
 
@@ -350,6 +352,8 @@ namespace iPodNet.Winamp.Metadata
             // read-only.
             if (dataType >= MetaDataType.Length)
                 throw new ArgumentOutOfRangeException("dataType");
+            if (curPlugin.IsTagUnicode)
+                return setExtendedFileInfoW(dataType, value);
             return setExtendedFileInfo(dataType, value);
         }
 
@@ -497,7 +501,7 @@ namespace iPodNet.Winamp.Metadata
 
         Boolean getExtendedFileInfo(MetaDataType dataType, out String value)
         {
-            // Always uses the ANSI export, even for plugins flagged for wide tags.
+            // The ANSI export; GetFileInfo takes the wide one for plugins flagged for wide tags.
             IntPtr proc = GetProcAddress(curPlugin.hDll, "winampGetExtendedFileInfo");
             if (proc != IntPtr.Zero)
             {

@@ -110,14 +110,14 @@ namespace SharePodLib.Parsers.iTunesDB {
 			if (!File.Exists(ListFile))
 				return;
 			foreach (string line in File.ReadAllLines(ListFile)) {
+				// A damaged list throws, as a damaged database does.
 				string[] f = line.Split('\t');
-				if (f.Length < 11)
-					continue;
-				Track t = new Track { FilePath = f[0], Artist = f[1], Title = f[2], Album = f[3], Year = f[4], Comment = f[5], Genre = f[6] };
-				uint.TryParse(f[7], out t.TrackNumber);
-				long.TryParse(f[8], out t.FileSize.ByteCount);
-				DateTimeOffset.TryParse(f[9], CultureInfo.InvariantCulture, DateTimeStyles.None, out t.DateAdded);
-				DateTimeOffset.TryParse(f[10], CultureInfo.InvariantCulture, DateTimeStyles.None, out t.DateLastModified);
+				Track t = new Track {
+					FilePath = f[0], Artist = f[1], Title = f[2], Album = f[3], Year = f[4], Comment = f[5], Genre = f[6],
+					TrackNumber = uint.Parse(f[7]), DateAdded = DateTimeOffset.Parse(f[9], CultureInfo.InvariantCulture),
+					DateLastModified = DateTimeOffset.Parse(f[10], CultureInfo.InvariantCulture)
+				};
+				t.FileSize.ByteCount = long.Parse(f[8]);
 				tracks.Add(t);
 			}
 		}

@@ -35,15 +35,15 @@ static int field_index(const char *field) {
 }
 
 /* One field of a file, empty where the file has no such tag; 0 for an unknown field or a file
- * that TagLib cannot read. */
+ * in which TagLib finds no audio. */
 static int get_info(const char *fn, const char *field, char *ret, int retlen) {
 	int i = field_index(field), ok;
 	TagLib_File *f = i < 0 ? NULL : taglib_file_new(fn);
+	const TagLib_AudioProperties *p = f && taglib_file_is_valid(f) ? taglib_file_audioproperties(f) : NULL;
 	if (!f)
 		return 0;
-	if ((ok = taglib_file_is_valid(f))) {
+	if ((ok = p && taglib_audioproperties_samplerate(p) > 0)) {
 		TagLib_Tag *t = taglib_file_tag(f);
-		const TagLib_AudioProperties *p = taglib_file_audioproperties(f);
 		char *(*text[])(const TagLib_Tag *) = { taglib_tag_artist, taglib_tag_album, taglib_tag_title,
 			taglib_tag_comment, taglib_tag_genre };
 		int n = 0;
@@ -53,10 +53,10 @@ static int get_info(const char *fn, const char *field, char *ret, int retlen) {
 			switch (i) {
 			case 5: n = taglib_tag_year(t); break;
 			case 6: n = taglib_tag_track(t); break;
-			case 7: n = p ? taglib_audioproperties_length(p) * 1000 : 0; break;
-			case 8: n = p ? taglib_audioproperties_bitrate(p) : 0; break;
-			case 9: n = p ? taglib_audioproperties_samplerate(p) : 0; break;
-			case 10: n = p && taglib_audioproperties_channels(p) == 2; break;
+			case 7: n = taglib_audioproperties_length(p) * 1000; break;
+			case 8: n = taglib_audioproperties_bitrate(p); break;
+			case 9: n = taglib_audioproperties_samplerate(p); break;
+			case 10: n = taglib_audioproperties_channels(p) == 2; break;
 			}
 			snprintf(ret, retlen, i > 6 || n > 0 ? "%d" : "", n);
 		}

@@ -10,7 +10,9 @@
 #include <time.h>
 #include "utf16.h"
 
-void *LoadLibrary(const char *name) { return dlopen(name, RTLD_NOW | RTLD_LOCAL); }
+/* A library stays mapped after its last FreeLibrary: Mono keeps its marshalling wrappers by
+ * function address, so no other library may be loaded at that address later. */
+void *LoadLibrary(const char *name) { return dlopen(name, RTLD_NOW | RTLD_LOCAL | RTLD_NODELETE); }
 
 /* Only a library that is already loaded; the reference that RTLD_NOLOAD takes is given back. */
 void *GetModuleHandle(const char *name) {
