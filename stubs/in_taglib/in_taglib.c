@@ -57,6 +57,7 @@ static int get_info(const char *fn, const char *field, char *ret, int retlen) {
 			case 8: n = taglib_audioproperties_bitrate(p); break;
 			case 9: n = taglib_audioproperties_samplerate(p); break;
 			case 10: n = taglib_audioproperties_channels(p) == 2; break;
+			/* vbr stays 0: TagLib's C binding does not tell */
 			}
 			snprintf(ret, retlen, i > 6 || n > 0 ? "%d" : "", n);
 		}
