@@ -23,16 +23,16 @@ namespace TotalCommander {
 			case "get":
 				if (args.Length < 3)
 					break;
-				plugin.StatusInfo("\\", Status.FS_STATUS_START, StatusOp.FS_STATUS_OP_GET_MULTI);
+				plugin.StatusInfo("\\", Status.FS_STATUS_START, StatusOp.FS_STATUS_OP_GET_SINGLE);
 				Console.WriteLine(plugin.GetFile(remote, args[2], flags));
-				plugin.StatusInfo("\\", Status.FS_STATUS_END, StatusOp.FS_STATUS_OP_GET_MULTI);
+				plugin.StatusInfo("\\", Status.FS_STATUS_END, StatusOp.FS_STATUS_OP_GET_SINGLE);
 				return 0;
 			case "put":
 				if (args.Length < 2)
 					break;
-				plugin.StatusInfo("\\", Status.FS_STATUS_START, StatusOp.FS_STATUS_OP_PUT_MULTI);
+				plugin.StatusInfo("\\", Status.FS_STATUS_START, StatusOp.FS_STATUS_OP_PUT_SINGLE);
 				Console.WriteLine(plugin.PutFile(args[1], "\\" + System.IO.Path.GetFileName(args[1]), flags));
-				plugin.StatusInfo("\\", Status.FS_STATUS_END, StatusOp.FS_STATUS_OP_PUT_MULTI);
+				plugin.StatusInfo("\\", Status.FS_STATUS_END, StatusOp.FS_STATUS_OP_PUT_SINGLE);
 				return 0;
 			case "rm":
 				if (remote == null)
