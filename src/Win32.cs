@@ -1,6 +1,7 @@
 namespace iPodNet.Winamp {
 	using System;
 	using System.Runtime.InteropServices;
+	using System.Text;
 
 	internal abstract class Win32 {
 		[DllImport("kernel32", CharSet=CharSet.Auto)]
@@ -22,12 +23,12 @@ namespace iPodNet.Winamp {
 			[MarshalAs(UnmanagedType.LPStr)] string section, 
 			[MarshalAs(UnmanagedType.LPStr)] string key, 
 			[MarshalAs(UnmanagedType.LPStr)] string lpDefault, 
-			[MarshalAs(UnmanagedType.LPStr), Out()] string lpReturnedString, 
+			[MarshalAs(UnmanagedType.LPStr), Out()] StringBuilder lpReturnedString, 
 			int nSize, 
 			[MarshalAs(UnmanagedType.LPStr)] string lpFileName
 		);
 
-		[DllImport("kernel32", CharSet=CharSet.Auto)]
+		[DllImport("kernel32", CharSet=CharSet.Ansi)]
 		public static extern bool WritePrivateProfileString
 			([MarshalAs(UnmanagedType.LPStr)]string lpAppName, 
 			[MarshalAs(UnmanagedType.LPStr)]string lpKeyName, 

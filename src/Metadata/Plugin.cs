@@ -26,10 +26,8 @@ namespace iPodNet.Winamp.Metadata  {
 				else {
 					IntPtr ptr = Win32.LoadLibrary(FullPath);
 					int err = Marshal.GetLastWin32Error();
-					// The pointer from LoadLibrary is replaced before use, so FreeLibrary receives
-					// the structure pointer, not the library handle.
-					ptr = EntryPoint.CallGetInfo(this.DllName);
-					inputModule = (In_Module)Marshal.PtrToStructure(ptr, typeof(In_Module));
+					IntPtr module = EntryPoint.CallGetInfo(this.DllName);
+					inputModule = (In_Module)Marshal.PtrToStructure(module, typeof(In_Module));
 					Win32.FreeLibrary(ptr);
 					return inputModule;
 				}
@@ -54,9 +52,10 @@ namespace iPodNet.Winamp.Metadata  {
 			get {
 				if(versions==null) { 
 					Version temp;
+					IntPtr hDll = Win32.LoadLibrary(this.DllName);
 					IntPtr ptr = EntryPoint.CallGetInfo(this.DllName);
 					inputModule = (In_Module)Marshal.PtrToStructure(ptr, typeof(In_Module));
-					Win32.FreeLibrary(ptr);
+					Win32.FreeLibrary(hDll);
 					int i = inputModule.version;
 					switch(i) {
 						case Constants.IN_VER:

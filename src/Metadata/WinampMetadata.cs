@@ -208,6 +208,8 @@ namespace iPodNet.Winamp.Metadata
                 plugin.FileName = file.Name;
 
                 //close library
+                if (!plugin.InModule.description.StartsWith("Nullsoft FLAC"))
+                    plugin.InModule.Quit();
                 if (plugin.FreeLib)
                     FreeLibrary(plugin.hDll);
                 // The module pointer is cleared because the library may now be unloaded.
@@ -224,10 +226,12 @@ namespace iPodNet.Winamp.Metadata
         //use current input plugin to retrive title
         void unloadCurrentPlugin()
         {
-            // Frees only libraries this class loaded, and clears the cached extension so the next
-            // file triggers a new plugin lookup.
+            // Quits the plugin that InitFileInfo initialised, frees only libraries this class
+            // loaded, and clears the cached extension so the next file triggers a new plugin lookup.
             if (curPlugin != null)
             {
+                if ((curPlugin.InModule != null) && !curPlugin.InModule.description.StartsWith("Nullsoft FLAC"))
+                    curPlugin.InModule.Quit();
                 if ((curPlugin.FreeLib) && (curPlugin.hDll != IntPtr.Zero))
                     FreeLibrary(curPlugin.hDll);
                 curPlugin = null;
@@ -260,9 +264,9 @@ namespace iPodNet.Winamp.Metadata
                 unloadCurrentPlugin();
             }
 
-            // Compares the extension without its leading dot against each plugin's list. The first
-            // plugin in load order that matches wins.
-            Predicate<PluginInfo> match = delegate(PluginInfo target) {return target.Extensions.Contains(file.Extension.Substring(1));};
+            // Compares the lowercased extension without its leading dot with each entry of each
+            // plugin's list. The first plugin in load order that matches wins.
+            Predicate<PluginInfo> match = delegate(PluginInfo target) {return Array.IndexOf(target.Extensions.Split(';'), file.Extension.TrimStart('.').ToLower()) >= 0;};
             PluginInfo plugin = plugins.Find(match);
             if (plugin != null)
             {

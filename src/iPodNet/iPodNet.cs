@@ -69,11 +69,11 @@ namespace iPodNet {
             /// <summary>
             /// Used internally. 
             /// </summary>
-            public int hInstApp;
+            public nint hInstApp;
             /// <summary>
             /// Used internally. 
             /// </summary>
-            public int lpIDList;
+            public nint lpIDList;
             /// <summary>
             /// Pointer to the name to the IDList used to specify the object that 
             /// the verb is to be invoked on.
@@ -83,7 +83,7 @@ namespace iPodNet {
             /// <summary>
             /// Handle to the key for the file class.
             /// </summary>
-            public int hkeyClass;
+            public nint hkeyClass;
             /// <summary>
             /// Specifies a keyboard equivalent that will launch the application.
             /// </summary>
@@ -91,8 +91,8 @@ namespace iPodNet {
             /// <summary>
             /// A handle to the application's icon.
             /// </summary>
-            public int hIcon;
-            public int hProcess;
+            public nint hIcon;
+            public nint hProcess;
         }
         /// <summary>
         /// Used to launch an application (or another document) by specifying the 
@@ -184,10 +184,12 @@ namespace iPodNet {
         /// <param name="infoStatus">Status of the operation.</param>
         /// <param name="infoOperation">Operation type</param>
         public void StatusInfo(string remoteDir, Status infoStatus, StatusOp infoOperation) {
-            // Changes are written to the player database once, at the end of a delete or
-            // multi-file upload batch, not after each file.
+            // Changes are written to the player database once, at the end of a delete, upload or
+            // download (a move removes tracks) of one or more files, not after each file.
             if(infoStatus==Status.FS_STATUS_END && iPod!=null) {
-                if(infoOperation == StatusOp.FS_STATUS_OP_DELETE || infoOperation == StatusOp.FS_STATUS_OP_PUT_MULTI) {
+                if(infoOperation == StatusOp.FS_STATUS_OP_DELETE || infoOperation == StatusOp.FS_STATUS_OP_PUT_MULTI
+                    || infoOperation == StatusOp.FS_STATUS_OP_PUT_SINGLE || infoOperation == StatusOp.FS_STATUS_OP_GET_SINGLE
+                    || infoOperation == StatusOp.FS_STATUS_OP_GET_MULTI) {
                     if (iPod.IsWritable)
                         iPod.SaveChanges();
                 }
@@ -260,6 +262,8 @@ namespace iPodNet {
             // tag string.
             try { fileName = fileName.Substring(1); }
             catch (Exception) { return false; }
+            if (iPod == null)
+                return false;
             // Matching is by formatted name, so the first track whose tags produce the same string
             // is the one removed.
             foreach (global::SharePodLib.Parsers.iTunesDB.Track t in iPod.Tracks) {
@@ -299,6 +303,8 @@ namespace iPodNet {
             // Catching here covers a null or empty name.
             try { remoteName = remoteName.Substring(1); }
             catch (Exception) { return CopyOpResult.FS_FILE_EXISTS; }
+            if (iPod == null)
+                return CopyOpResult.FS_FILE_NOTFOUND;
             foreach (global::SharePodLib.Parsers.iTunesDB.Track t in iPod.Tracks) {
                 string[] typeSplit = t.FilePath.Split('.');
                 string mp3Id3 = string.Format(id3FmtString, "dummy", t.Artist, t.Title,
@@ -311,9 +317,9 @@ namespace iPodNet {
                     catch (Exception) { return CopyOpResult.FS_FILE_EXISTS; }
 
                     if (!File.Exists(remoteName))
-                        return CopyOpResult.FS_FILE_EXISTS;
+                        return CopyOpResult.FS_FILE_NOTFOUND;
                     try {
-                        File.Copy(remoteName, localName);
+                        File.Copy(remoteName, localName, (copyFlags & CopyFlags.FS_COPYFLAGS_OVERWRITE) != 0);
                         // For a move, the track is removed from the database only after the copy
                         // succeeded.
                         if ((copyFlags & CopyFlags.FS_COPYFLAGS_MOVE) != 0) {
@@ -344,8 +350,8 @@ namespace iPodNet {
         /// <returns>Status of the operation.</returns>
         public CopyOpResult PutFile(string localName, string remoteName,
             CopyFlags copyFlags) {
-            // Uploads are refused on a player opened read-only.
-            if(!iPod.IsWritable)
+            // Uploads are refused when no player was found or it is opened read-only.
+            if(iPod == null || !iPod.IsWritable)
                 return CopyOpResult.FS_FILE_NOTSUPPORTED;
             WinampMetadata wm = new WinampMetadata();
             try {
@@ -436,6 +442,8 @@ namespace iPodNet {
 
             try { remoteName= remoteName.Substring(1); }
             catch (Exception) { return ExecOpResult.FS_EXEC_ERROR; }
+            if (iPod == null)
+                return ExecOpResult.FS_EXEC_ERROR;
             foreach (global::SharePodLib.Parsers.iTunesDB.Track t in iPod.Tracks) {
                 string[] typeSplit = t.FilePath.Split('.');
                 string mp3Id3 = string.Format(id3FmtString, "dummy", t.Artist,
@@ -509,7 +517,7 @@ namespace iPodNet {
             // handlers.
             info.fMask = SEE_MASK_INVOKEIDLIST;
             ShellExecuteEx(ref info);
-            return info.hInstApp;
+            return (int)info.hInstApp;
         }
         /// <summary>
         /// Returns the track at returnIndex and advances it; null once every track has been listed.

@@ -78,11 +78,12 @@ typedef struct {
 	unsigned fMask;
 	intptr_t hwnd;
 	const char *lpVerb, *lpFile, *lpParameters, *lpDirectory;
-	int nShow, hInstApp, lpIDList;
+	int nShow;
+	intptr_t hInstApp, lpIDList;
 	const char *lpClass;
-	int hkeyClass;
+	intptr_t hkeyClass;
 	unsigned dwHotKey;
-	int hIcon, hProcess;
+	intptr_t hIcon, hProcess;
 } SHELLEXECUTEINFO;
 
 /* Only the "properties" verb: prints the path, size and last write of the file or folder. */

@@ -55,10 +55,10 @@ namespace iPodNet.Tests {
 			return plugin;
 		}
 
-		public static CopyOpResult Put(IPlugin plugin, string localFile, CopyFlags flags = CopyFlags.None) {
-			plugin.StatusInfo("\\", Status.FS_STATUS_START, StatusOp.FS_STATUS_OP_PUT_MULTI);
+		public static CopyOpResult Put(IPlugin plugin, string localFile, CopyFlags flags = CopyFlags.None, StatusOp op = StatusOp.FS_STATUS_OP_PUT_MULTI) {
+			plugin.StatusInfo("\\", Status.FS_STATUS_START, op);
 			CopyOpResult result = plugin.PutFile(localFile, "\\" + Path.GetFileName(localFile), flags);
-			plugin.StatusInfo("\\", Status.FS_STATUS_END, StatusOp.FS_STATUS_OP_PUT_MULTI);
+			plugin.StatusInfo("\\", Status.FS_STATUS_END, op);
 			return result;
 		}
 

@@ -56,6 +56,7 @@ namespace iPodNet.Tests {
 				Assert.Equal("Artist - Two", title);
 				Assert.False(wm.InitFileInfo(new FileInfo(Mp3(dir, "c.ogg", "Three", "Artist"))));
 				Assert.Throws<InvalidOperationException>(() => wm.GetFileTitle(out title, out length));
+				Assert.True(wm.InitFileInfo(new FileInfo(Mp3(dir, "D.MP3", "Four", "Artist"))));
 			}
 		}
 
@@ -157,10 +158,10 @@ namespace iPodNet.Tests {
 			string song = Mp3(dir, "a.mp3", "Song", "Artist", "Album", "2001", 5), moved = Mp3(dir, "b.mp3", "Moved", "Artist");
 			Assert.Equal(CopyOpResult.FS_FILE_OK, Put(plugin, song));
 			Assert.Equal(CopyOpResult.FS_FILE_OK, Put(plugin, Mp3(dir, "Untagged.ogg")));
-			Assert.Equal(CopyOpResult.FS_FILE_OK, Put(plugin, moved, CopyFlags.FS_COPYFLAGS_MOVE));
+			Assert.Single(Dialogs(() => Assert.Equal(CopyOpResult.FS_FILE_NOTFOUND, Put(plugin, Path.Combine(dir, "missing.mp3")))));
+			Assert.Equal(CopyOpResult.FS_FILE_OK, Put(plugin, moved, CopyFlags.FS_COPYFLAGS_MOVE, StatusOp.FS_STATUS_OP_PUT_SINGLE));
 			Assert.True(File.Exists(song));
 			Assert.False(File.Exists(moved));
-			Assert.Single(Dialogs(() => Assert.Equal(CopyOpResult.FS_FILE_NOTFOUND, Put(plugin, Path.Combine(dir, "missing.mp3")))));
 
 			Assert.Equal(new[] { "Artist - Song.mp3", " - Untagged.ogg.ogg", "Artist - Moved.mp3" }, List(Plugin()).Select(f => f.FileName));
 			string list = File.ReadAllText(Path.Combine(drive, "iPod_Control", "iTunes", "Tracks.tsv"));

@@ -32,6 +32,11 @@ namespace iPodNet.Tests {
 			Assert.Equal(new[] { "iPodNet - IPodNotFoundException" }, Dialogs(() => name = plugin.PluginName()));
 			Assert.Equal("No iPod", name);
 			Assert.Null(plugin.FindFirst(0, "\\"));
+			string track = "\\a.mp3";
+			Assert.Equal(CopyOpResult.FS_FILE_NOTSUPPORTED, plugin.PutFile(Mp3(TempDir(), "a.mp3", "Song"), track, CopyFlags.None));
+			Assert.Equal(CopyOpResult.FS_FILE_NOTFOUND, plugin.GetFile(track, Path.Combine(TempDir(), "a.mp3"), CopyFlags.None));
+			Assert.False(plugin.DeleteFile(track));
+			Assert.Equal(ExecOpResult.FS_EXEC_ERROR, plugin.ExecuteFile(ref track, "open"));
 
 			// A damaged track list makes an invalid iPod.
 			File.WriteAllText(Path.Combine(NewIPod(), "iPod_Control", "iTunes", "Tracks.tsv"), "damaged\n");
@@ -80,12 +85,15 @@ namespace iPodNet.Tests {
 
 			Assert.Equal(CopyOpResult.FS_FILE_OK, plugin.GetFile("\\Artist - Song.mp3", copy, CopyFlags.None));
 			Assert.Equal(File.ReadAllBytes(song), File.ReadAllBytes(copy));
+			Assert.Equal(CopyOpResult.FS_FILE_OK, plugin.GetFile("\\Artist - Song.mp3", copy, CopyFlags.FS_COPYFLAGS_OVERWRITE));
 			Assert.Equal(CopyOpResult.FS_FILE_NOTFOUND, plugin.GetFile("\\Nobody - Nothing.mp3", Path.Combine(dir, "x.mp3"), CopyFlags.None));
 
 			string track = List(plugin).Single().AlternateFileName;
+			plugin.StatusInfo("\\", Status.FS_STATUS_START, StatusOp.FS_STATUS_OP_GET_SINGLE);
 			Assert.Equal(CopyOpResult.FS_FILE_OK, plugin.GetFile("\\Artist - Song.mp3", moved, CopyFlags.FS_COPYFLAGS_MOVE));
+			plugin.StatusInfo("\\", Status.FS_STATUS_END, StatusOp.FS_STATUS_OP_GET_SINGLE);
 			Assert.Equal(File.ReadAllBytes(song), File.ReadAllBytes(moved));
-			Assert.Empty(List(plugin));
+			Assert.Empty(List(Plugin()));
 			Assert.False(File.Exists(Environment.GetEnvironmentVariable("IPOD_DRIVE") + track));
 		}
 
