@@ -6,7 +6,7 @@ namespace iPodNet.Winamp {
 	/// The fixed size of 152 bytes must match the native module structure; adding or reordering
 	/// fields breaks the marshalling.
 	/// </summary>
-	[StructLayout(LayoutKind.Sequential, Size = (int)152)]
+	[StructLayout(LayoutKind.Sequential, Size = 152)]
 	internal class In_Module {
 		public delegate void VoidIntPtrdelegate(IntPtr hwndParent);
 		public delegate void VoidVoiddelegate();

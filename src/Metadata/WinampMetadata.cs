@@ -452,9 +452,9 @@ namespace iPodNet.Winamp.Metadata
 
             Delegate delFunc;
             if (curPlugin.IsTagUnicode)
-                delFunc = (winampSetExtendedFileInfoW)Marshal.GetDelegateForFunctionPointer(proc, typeof(winampSetExtendedFileInfoW));
+                delFunc = Marshal.GetDelegateForFunctionPointer(proc, typeof(winampSetExtendedFileInfoW));
             else
-                delFunc = (winampSetExtendedFileInfo)Marshal.GetDelegateForFunctionPointer(proc, typeof(winampSetExtendedFileInfo));
+                delFunc = Marshal.GetDelegateForFunctionPointer(proc, typeof(winampSetExtendedFileInfo));
 
             // A null field is skipped and counts as success. Any non-null field that the plugin
             // rejects stops the batch.

@@ -509,7 +509,7 @@ namespace iPodNet {
         private static int ShowFileProperties(string Filename) {
             SHELLEXECUTEINFO info = new SHELLEXECUTEINFO();
             // cbSize must hold the marshalled size of the structure or the shell call rejects it.
-            info.cbSize = (int)Marshal.SizeOf(info);
+            info.cbSize = Marshal.SizeOf(info);
             info.lpVerb = "properties";
             info.lpFile = Filename;
             info.nShow = SW_SHOW;
