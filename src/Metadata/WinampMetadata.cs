@@ -193,7 +193,7 @@ namespace iPodNet.Winamp.Metadata
                 plugin.InModule = (In_Module)Marshal.PtrToStructure(pInModule, typeof(In_Module));
                 // Only this exact version value selects the wide GetFileInfo and InfoBox
                 // delegates.
-                plugin.IsUnicode = plugin.InModule.version == 0x0F000100;
+                plugin.IsUnicode = plugin.InModule.version == Constants.IN_VER_UNI;
 
                 // Plugins whose description starts with this prefix are never initialised by this
                 // class.
@@ -314,7 +314,7 @@ namespace iPodNet.Winamp.Metadata
 
             title = null;
             length = 0;
-            StringBuilder sb = new StringBuilder(2048);
+            StringBuilder sb = new StringBuilder(Constants.GETFILEINFO_TITLE_LENGTH);
             if (curPlugin.IsUnicode)
             {
                 UnicodeDelegates.GetFileInfo GetFileInfo =
