@@ -25,7 +25,6 @@ namespace iPodNet.Winamp.Metadata  {
 					return inputModule;
 				else {
 					IntPtr ptr = Win32.LoadLibrary(FullPath);
-					int err = Marshal.GetLastWin32Error();
 					IntPtr module = EntryPoint.CallGetInfo(this.DllName);
 					inputModule = (In_Module)Marshal.PtrToStructure(module, typeof(In_Module));
 					Win32.FreeLibrary(ptr);

@@ -146,7 +146,7 @@ namespace iPodNet.Winamp.Metadata
             {
                 // Clears state before throwing so that PluginCount reads 0 afterwards.
                 ClosePlugins();
-                throw new InvalidOperationException(String.Format("No valid input plugins ('in_*.dll') found in folder:\r\n{0}", dir.FullName)); ;
+                throw new InvalidOperationException(String.Format("No valid input plugins ('in_*.dll') found in folder:\r\n{0}", dir.FullName));
             }
             dirPlugins = dir;
 
