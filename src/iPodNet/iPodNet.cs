@@ -208,7 +208,7 @@ namespace iPodNet {
             // A new listing always starts from the first track.
             returnIndex = 0;
             if (iPod != null)
-                return GetTracks();
+                return GetNextTrack();
             else
                 return null;
         }
@@ -220,7 +220,7 @@ namespace iPodNet {
         /// <returns>Information about the file or null if there are no more tracks.
         /// </returns>
         public FindFileInfo FindNext(int searchIndex) {
-            return GetTracks();
+            return GetNextTrack();
         }
 
         /// <summary>
@@ -522,7 +522,7 @@ namespace iPodNet {
         /// <summary>
         /// Returns the track at returnIndex and advances it; null once every track has been listed.
         /// </summary>
-        private FindFileInfo GetTracks() {
+        private FindFileInfo GetNextTrack() {
             if (returnIndex >= iPod.Tracks.Count) {
                 return null;
             }
