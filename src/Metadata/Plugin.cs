@@ -114,9 +114,9 @@ namespace iPodNet.Winamp.Metadata  {
 		#endregion
 
 		#region Constructors
-		public Plugin(In_Module mod, string dir) {
+		public Plugin(In_Module mod, string dll) {
 			inputModule = mod;
-			this.DllName = dir;
+			this.DllName = dll;
 		}
 
 		public Plugin(string dll) {
